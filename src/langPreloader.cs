@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
-using Vintagestory.API.MathTools;
 using Vintagestory.Client.NoObf;
 
 namespace norvirel;
