@@ -5,7 +5,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Vintagestory.API.Config;
@@ -18,11 +17,6 @@ namespace norvirel.Tests
 {
     public class ClientTests
     {
-        private static ServerModDownloadInfo Mod(string filename) => new()
-        {
-            Index = 0, Modid = "x", Filename = filename, Version = "1", Description = "", SizeBytes = 10, TotalChunks = 1, Sha256 = ""
-        };
-
         /// <summary>
         /// A client whose sync found nothing to download, with its network thread stopped so that
         /// a test can tick it.
@@ -75,7 +69,7 @@ namespace norvirel.Tests
                     new CdnModEntry
                     {
                         Modid = "cdnmod", Version = "1.0.0", FileName = "cdn.zip", Size = bytes.Length, FileKey = "objects/cdn.zip",
-                        Sha256 = System.Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant()
+                        Sha256 = Game.Sha256(bytes)
                     }
                 ]
             }));
@@ -147,7 +141,7 @@ namespace norvirel.Tests
             client.NetworkProcess.OnSeperateThreadGameTick(0);
             Assert.Equal(2, client.ReceivedPackets.Count);
 
-            ClientModState.CurrentMod = Mod("x.zip");
+            ClientModState.CurrentMod = Game.Mod("x.zip", [1]);
             client.NetworkProcess.OnSeperateThreadGameTick(0);
             ClientModState.CurrentMod = null;
             Assert.Empty(client.ReceivedPackets);
@@ -206,7 +200,7 @@ namespace norvirel.Tests
             client.Disconnect();
 
             ClientModState.Error = null;
-            ClientModState.CurrentMod = Mod("other.zip");
+            ClientModState.CurrentMod = Game.Mod("other.zip", [1]);
             client.ReceivedPackets.Enqueue(Game.Encode(1, stray));
             client.NetworkProcess.OnSeperateThreadGameTick(0);
             ClientModState.CurrentMod = null;

@@ -10,6 +10,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Threading;
 using Vintagestory.API.Config;
 using Vintagestory.Client.NoObf;
@@ -110,6 +111,17 @@ namespace norvirel.Tests
             Client?.Disconnect();
             Directory.Delete(Root, true);
         }
+
+        public static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
+
+        /// <summary>
+        /// What the server would offer for a zip holding these bytes.
+        /// </summary>
+        public static ServerModDownloadInfo Mod(string filename, byte[] data, string modid = "m", string version = "1") => new()
+        {
+            Index = 0, Modid = modid, Filename = filename, Version = version, Description = "",
+            SizeBytes = data.Length, TotalChunks = (int)((data.Length + 2097151) / 2097152), Sha256 = Sha256(data)
+        };
 
         /// <summary>
         /// A packet in the stand-in's wire form, as the server queues it for a client.

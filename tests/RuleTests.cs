@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Vintagestory.API.Common;
@@ -31,14 +30,6 @@ namespace norvirel.Tests
             Directory.Delete(dir, true);
         }
 
-        private static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
-
-        private static ServerModDownloadInfo Mod(string filename, byte[] data, string modid = "m", string version = "1") => new()
-        {
-            Index = 0, Modid = modid, Filename = filename, Version = version, Description = "",
-            SizeBytes = data.Length, TotalChunks = (int)((data.Length + 2097151) / 2097152), Sha256 = Sha256(data)
-        };
-
         private static string Install(ServerModDownloadInfo mod, byte[] data)
         {
             ClientModDownloader.Begin(mod);
@@ -62,7 +53,7 @@ namespace norvirel.Tests
         [Fact]
         public void ManifestMatchesOnlyAnEntryThatAgreesInEveryFieldAndHasAKey()
         {
-            var mod = Mod("a.zip", [1, 2, 3], "moda", "1.0");
+            var mod = Game.Mod("a.zip", [1, 2, 3], "moda", "1.0");
             CdnModEntry Entry(string modid = "MODA", string version = "1.0", long size = 3, string sha = null, string key = "k/a.zip") => new()
             {
                 Modid = modid, Version = version, Size = size, Sha256 = sha ?? mod.Sha256.ToUpperInvariant(), FileKey = key
@@ -78,10 +69,10 @@ namespace norvirel.Tests
         {
             foreach (var name in new[] { "sub/a.zip", "../a.zip", ".." })
             {
-                Assert.Throws<ArgumentException>(() => ClientModDownloader.FinalPath(Mod(name, [1])));
+                Assert.Throws<ArgumentException>(() => ClientModDownloader.FinalPath(Game.Mod(name, [1])));
             }
 
-            var mod = Mod("a.zip", new byte[3_000_000]);
+            var mod = Game.Mod("a.zip", new byte[3_000_000]);
             ClientModDownloader.Begin(mod);
             Assert.Throws<ArgumentOutOfRangeException>(() => ClientModDownloader.StoreChunk(mod, -1, [1]));
             Assert.Throws<ArgumentOutOfRangeException>(() => ClientModDownloader.StoreChunk(mod, 2, [1]));
@@ -92,7 +83,7 @@ namespace norvirel.Tests
         public void FinalizeChecksSizeAndHashThenRecordsAndReplacesTheEarlierArchive()
         {
             byte[] data = [1, 2, 3, 4];
-            var mod = Mod("m-2.zip", data, version: "2");
+            var mod = Game.Mod("m-2.zip", data, version: "2");
             Assert.Contains("never started", ClientModDownloader.Finalize(mod));
 
             ClientModDownloader.Begin(mod);
@@ -105,7 +96,7 @@ namespace norvirel.Tests
             Assert.Contains("SHA-256", ClientModDownloader.Finalize(mod));
             Assert.False(File.Exists(ClientModDownloader.PartialPath(mod)));
 
-            var earlier = Mod("m-1.zip", [9], version: "1");
+            var earlier = Game.Mod("m-1.zip", [9], version: "1");
             Assert.Null(Install(earlier, [9]));
             Assert.Null(Install(mod, data));
             Assert.Null(ClientModState.CurrentMod);
@@ -117,15 +108,15 @@ namespace norvirel.Tests
         [Fact]
         public void ModsNeededLeavesOutLoadedRecordedAndSameVersionGlobalMods()
         {
-            var loaded = Mod("loaded.zip", [1], "loaded", "1");
+            var loaded = Game.Mod("loaded.zip", [1], "loaded", "1");
             ClientModState.LocalMods = ["loaded@1"];
-            var recorded = Mod("recorded.zip", [2], "recorded");
+            var recorded = Game.Mod("recorded.zip", [2], "recorded");
             Assert.Null(Install(recorded, [2]));
             Game.Zip(GamePaths.DataPathMods, "global.zip", "global", "1");
             Game.Zip(GamePaths.DataPathMods, "older.zip", "older", "0.9");
-            var global = Mod("global.zip", [3], "global", "1");
-            var older = Mod("older.zip", [4], "older", "1");
-            var fresh = Mod("fresh.zip", [5], "fresh");
+            var global = Game.Mod("global.zip", [3], "global", "1");
+            var older = Game.Mod("older.zip", [4], "older", "1");
+            var fresh = Game.Mod("fresh.zip", [5], "fresh");
 
             var needed = ClientModDownloader.ModsNeeded(ClientModState.ModsInstallPath, [loaded, recorded, global, older, fresh]);
             Assert.Equal([older, fresh], needed);
@@ -158,15 +149,15 @@ namespace norvirel.Tests
             cdn.Files["a.zip"] = data;
             var part = Path.Combine(dir, "a.zip.part");
 
-            Assert.Null(await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "a.zip", part, 5, Sha256(data), null, CancellationToken.None));
+            Assert.Null(await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "a.zip", part, 5, Game.Sha256(data), null, CancellationToken.None));
             Assert.Equal(data, File.ReadAllBytes(part));
 
-            Assert.Contains("HTTP 404", await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "b.zip", part, 5, Sha256(data), null, CancellationToken.None));
+            Assert.Contains("HTTP 404", await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "b.zip", part, 5, Game.Sha256(data), null, CancellationToken.None));
             Assert.False(File.Exists(part));
             File.WriteAllText(part, "stale");
-            Assert.Contains("announces 5 bytes", await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "a.zip", part, 6, Sha256(data), null, CancellationToken.None));
+            Assert.Contains("announces 5 bytes", await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "a.zip", part, 6, Game.Sha256(data), null, CancellationToken.None));
             Assert.False(File.Exists(part));
-            Assert.Contains("SHA-256", await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "a.zip", part, 5, Sha256([1]), null, CancellationToken.None));
+            Assert.Contains("SHA-256", await HttpModDownloader.DownloadAsync(cdn.BaseUrl + "a.zip", part, 5, Game.Sha256([1]), null, CancellationToken.None));
             Assert.False(File.Exists(part));
         }
 

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Vintagestory.Server;
 using Xunit;
 
@@ -51,8 +50,6 @@ namespace norvirel.Tests
             });
         }
 
-        private static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
-
         [Fact]
         public void ListRequestIsAnsweredWithTheServedZips()
         {
@@ -68,7 +65,7 @@ namespace norvirel.Tests
             Assert.Equal(["a-small.zip", "b-large.zip"], mods.Select(m => m.Filename));
             Assert.Equal([new FileInfo(small).Length, new FileInfo(large).Length], mods.Select(m => m.SizeBytes));
             Assert.Equal([1, 2], mods.Select(m => m.TotalChunks));
-            Assert.Equal([Sha256(File.ReadAllBytes(small)), Sha256(File.ReadAllBytes(large))], mods.Select(m => m.Sha256));
+            Assert.Equal([Game.Sha256(File.ReadAllBytes(small)), Game.Sha256(File.ReadAllBytes(large))], mods.Select(m => m.Sha256));
         }
 
         [Fact]
