@@ -90,8 +90,8 @@ public static class ClientModDownloader
                 continue;
             }
 
-            // The global copy is looked up under the server's file name.
-            if (GlobalCopyCarriesVersion(Path.Combine(GamePaths.DataPathMods, mod.Filename), mod, logger))
+            // The global copy is looked up under the server's file name, if it is a plain name.
+            if (IsPlainFileName(mod.Filename) && GlobalCopyCarriesVersion(Path.Combine(GamePaths.DataPathMods, mod.Filename), mod, logger))
             {
                 continue;
             }

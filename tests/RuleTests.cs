@@ -117,9 +117,11 @@ namespace norvirel.Tests
             var global = Game.Mod("global.zip", [3], "global", "1");
             var older = Game.Mod("older.zip", [4], "older", "1");
             var fresh = Game.Mod("fresh.zip", [5], "fresh");
+            Game.Zip(dir, "outside.zip", "outside", "1");
+            var outside = Game.Mod("../outside.zip", [6], "outside", "1");
 
-            var needed = ClientModDownloader.ModsNeeded(ClientModState.ModsInstallPath, [loaded, recorded, global, older, fresh]);
-            Assert.Equal([older, fresh], needed);
+            var needed = ClientModDownloader.ModsNeeded(ClientModState.ModsInstallPath, [loaded, recorded, global, older, fresh, outside]);
+            Assert.Equal([older, fresh, outside], needed);
         }
 
         [Fact]
