@@ -20,7 +20,7 @@ namespace norvirel
     public class PatchServerNetwork
     {
         /// <summary>2 MiB per chunk packet</summary>
-        private const long ChunkSize = 2097152;
+        internal const long ChunkSize = 2097152;
 
         public static bool Prefix(NetworkAPI __instance, Packet_Client packet, ConnectedClient client)
         {

@@ -40,9 +40,6 @@ namespace norvirel
     {
         private const string HarmonyId = "norvirel-server";
 
-        /// <summary>2 MiB, the chunk size of PatchServerNetwork and ClientModDownloader</summary>
-        private const long ChunkSize = 2097152;
-
         /// <summary>
         /// In the loader's order: a mod's position here is the Index that a client sends back.
         /// </summary>
@@ -75,7 +72,7 @@ namespace norvirel
                     Version = mod.Info.Version,
                     Description = mod.Info.Description,
                     SizeBytes = stream.Length,
-                    TotalChunks = (int)((stream.Length + ChunkSize - 1) / ChunkSize),
+                    TotalChunks = (int)((stream.Length + PatchServerNetwork.ChunkSize - 1) / PatchServerNetwork.ChunkSize),
                     Sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(),
                     ZipFilepath = Path.GetFullPath(mod.SourcePath)
                 });
