@@ -43,7 +43,7 @@ public static class Cdn
         }
     }
 
-    public static string ManifestUrl => BaseUrl + "/manifest.json";
+    public static string ManifestUrl => BaseUrl + "/" + ManifestKey;
 
     public static string ObjectUrl(string fileKey)
     {

@@ -188,7 +188,7 @@ public static class ClientModDownloader
         }
 
         // Chunks are 2 MiB each.
-        var offset = chunk * 2097152L;
+        var offset = chunk * PatchServerNetwork.ChunkSize;
         // Chunk 3 starts at 3 × 2097152 = 6291456; with SizeBytes 7000000, its data may be at most
         // 708544 bytes.
         if (offset + data.Length > mod.SizeBytes)

@@ -61,7 +61,7 @@ public static class OldModCleaner
             var name = Path.GetFileName(path);
             // Tested before the .zip check, so "x.zip.part" counts as a leftover download and is
             // deleted.
-            if (name.EndsWith(".part", StringComparison.OrdinalIgnoreCase))
+            if (name.EndsWith(ClientModDownloader.PartSuffix, StringComparison.OrdinalIgnoreCase))
             {
                 if (Remove(path, log))
                 {
