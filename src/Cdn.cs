@@ -32,7 +32,7 @@ public static class Cdn
         {
             // Read on every access, not cached, so a changed variable takes effect on the next URL
             // built.
-            var fromEnv = System.Environment.GetEnvironmentVariable(BaseUrlEnvVar);
+            var fromEnv = Environment.GetEnvironmentVariable(BaseUrlEnvVar);
             if (string.IsNullOrWhiteSpace(fromEnv))
             {
                 return DefaultBaseUrl;

@@ -174,14 +174,10 @@ namespace norvirel
             try
             {
                 ILogger logger = Logger(__instance);
-                List<string> ids = disabledModsByIdAndVersion != null
-                    ? disabledModsByIdAndVersion.ToList()
-                    : null;
-                ids ??= new List<string>();
+                List<string> ids = disabledModsByIdAndVersion?.ToList() ?? new List<string>();
                 Say(logger, Tag(__instance) + $"disable step got {ids.Count} identifier(s): "
                     + string.Join(", ", ids));
-                List<ModContainer> containers = collected
-                    ?? (mods != null ? mods.ToList() : null);
+                List<ModContainer> containers = collected ?? mods?.ToList();
                 DumpNotEnabled(logger, __instance, "disable step", containers);
             }
             catch (Exception ex)
